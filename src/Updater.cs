@@ -28,7 +28,7 @@ internal class Updater
 {
     // The public half of the key that signs update lists. Leave this empty and the
     // launcher will refuse every update list.
-    private const string KeyModulus = "";
+    private const string KeyModulus = "88205be03ad50d97a4c220c3f71de677d4c05f4994403ba6cfa4069703494519bef0824f4be34833408695ddb7c5d1bfde184096d25df553354c7d85f1700d986843616b86a9d732df7eb7805955fcfbe660b50761bb5219e2a341e42efb374b14db441dca4991ab39b7496489b9184e1dab6a2cce744467e1bc271937e3e555692426f6de19870617ed615855bd40917181042824751054116fd72e8ff922d487ad32c0daa280ecdce7f23a6e678f28ea08ed79663b69e80ded7c4db38ada590cee9f64e675bd1e6807d31a31366d1d92ece6a15544eaab25a9afc0dfdf52c538cdbd88f4d4ce2e31adfd6d400d75d8f48f5ec66d4f4a26609cf078ef0e5e2d";
     private const string ClassicKeyModulus = "";
     public const string UserAgent = "2003ClassicLauncher/1.0";
 
