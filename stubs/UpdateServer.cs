@@ -34,11 +34,12 @@ public static class UpdateServer
             byte[] data = File.ReadAllBytes(full);
             string hash;
             using (SHA256 sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+            string rel = full.Substring(files.TrimEnd('/', '\\').Length + 1).Replace('\\', '/');
             Dictionary<string, object> f = new Dictionary<string, object>();
-            f["p"] = full.Substring(files.TrimEnd('/', '\\').Length + 1).Replace('\\', '/');
+            f["p"] = rel;
             f["h"] = hash;
             f["s"] = data.Length;
-            if (keep.Contains((string)f["p"])) f["keep"] = true;
+            if (keep.Contains(rel)) f["keep"] = true;
             list.Add(f);
             string obj = Path.Combine(Path.Combine(published, "objects"), hash.Substring(0, 2));
             Directory.CreateDirectory(obj);

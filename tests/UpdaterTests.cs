@@ -43,9 +43,14 @@ public class UpdaterTests
     {
         string src = NewDir();
         for (int i = 0; i < files.Length; i += 2) Write(src, files[i], files[i + 1]);
+        return Publish(src, out site, edition, "7", keep);
+    }
+
+    private static string Publish(string src, out string site, string edition, string version, string[] keep)
+    {
         string name = Guid.NewGuid().ToString("N");
         site = Path.Combine(Served, name);
-        UpdateServer.Publish(src, site, edition, "7", keep);
+        UpdateServer.Publish(src, site, edition, version, keep);
         return Address + "/" + name;
     }
 
@@ -168,9 +173,9 @@ public class UpdaterTests
         using (LauncherWindow w = new LauncherWindow(NewDir(), "Launcher.exe", new string[0]))
         {
             w.Show();
-            for (int i = 0; i < 200 && w.Updater.Now == Updater.Stage.Checking; i++) { Application.DoEvents(); Thread.Sleep(50); }
-            for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(50); }
-            Assert.Equal("No update address is set yet; playing with the files as they are.", w.Status.Text);
+            string ends = "No update address is set yet; playing with the files as they are.";
+            for (int i = 0; i < 200 && w.Status.Text != ends; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.Equal(ends, w.Status.Text);
         }
     }
 
@@ -182,9 +187,8 @@ public class UpdaterTests
             new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(files, "Launcher.exe") },
             "class Mark { static void Main() { System.IO.File.WriteAllText(System.AppDomain.CurrentDomain.BaseDirectory + \"mark\", \"\"); } }");
         Assert.Empty(made.Errors);
-        string name = Guid.NewGuid().ToString("N");
-        UpdateServer.Publish(files, Path.Combine(Served, name), "english", "8", new string[0]);
-        string game = Game(Address + "/" + name);
+        string site;
+        string game = Game(Publish(files, out site, "english", "8", new string[0]));
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Launcher.exe"), Path.Combine(game, "Launcher.exe"));
 
         using (Process p = Process.Start(Path.Combine(game, "Launcher.exe")))
