@@ -65,7 +65,7 @@ public static class UpdateServer
     /// <summary>
     /// Serves the published folder on 127.0.0.1 from a background thread, reading each file when it is asked for.
     /// </summary>
-    public static HttpListener Serve(string published, int port)
+    public static void Serve(string published, int port)
     {
         HttpListener http = new HttpListener();
         http.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -87,6 +87,5 @@ public static class UpdateServer
                 c.Response.Close();
             }
         }) { IsBackground = true }.Start();
-        return http;
     }
 }

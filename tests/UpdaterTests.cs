@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Diagnostics;
-using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xunit;
