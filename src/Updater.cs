@@ -313,7 +313,7 @@ internal class Updater
         // Set above the 8 MiB fetch limit, so that limit decides what is accepted.
         js.MaxJsonLength = 64 * 1024 * 1024;
         Dictionary<string, object> man = js.Deserialize<Dictionary<string, object>>(
-            Encoding.ASCII.GetString(raw));
+            Encoding.UTF8.GetString(raw));
         object v;
         if (man.TryGetValue("version", out v) && v != null) Version = v.ToString();
         // A signed list for one edition served under another edition's folder is refused.

@@ -50,7 +50,7 @@ public static class UpdateServer
         man["version"] = version;
         man["edition"] = edition;
         man["files"] = list;
-        byte[] json = System.Text.Encoding.ASCII.GetBytes(new JavaScriptSerializer().Serialize(man));
+        byte[] json = System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(man));
         string dir = Path.Combine(published, edition);
         Directory.CreateDirectory(dir);
         File.WriteAllBytes(Path.Combine(dir, "manifest.json"), json);

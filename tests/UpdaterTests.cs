@@ -72,10 +72,11 @@ public class UpdaterTests
     public void UpdatesAFreshFolderThenTrustsTheStateThenReplacesAStaleFile()
     {
         string site;
-        string game = Game(Publish(out site, "english", new string[0], "a.txt", "alpha", "data/b.txt", "beta"));
+        string game = Game(Publish(out site, "english", new string[0], "a.txt", "alpha", "data/b.txt", "beta", "data/café.txt", "café"));
         Updater u = Run(game);
-        Assert.Equal("Updated: 2 files (7).", u.Text);
+        Assert.Equal("Updated: 3 files (7).", u.Text);
         Assert.Equal("beta", File.ReadAllText(Path.Combine(game, "data/b.txt")));
+        Assert.Equal("café", File.ReadAllText(Path.Combine(game, "data/café.txt")));
 
         // The state file's fingerprint stands in for the hash: a file no one may open is not read.
         string a = Path.Combine(game, "a.txt");
