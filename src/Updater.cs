@@ -3,12 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Web.Script.Serialization;
-using System.Drawing;
 
 /// <summary>
 /// One entry of the signed list. Path has passed SafePath and uses forward slashes, Hash is 64
