@@ -47,7 +47,7 @@ internal class LauncherWindow : Form
 
     private static void Draw(ProgressBar bar, long done, long size)
     {
-        bar.Value = (int)Math.Min(1000, done * 1000 / Math.Max(1, size));
+        bar.Value = (int)Math.Min(bar.Maximum, done * bar.Maximum / Math.Max(1, size));
     }
 
     private void Tick()

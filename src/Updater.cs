@@ -322,8 +322,7 @@ internal class Updater
         object filesObj;
         if (!man.TryGetValue("files", out filesObj) || !(filesObj is System.Collections.IEnumerable))
         { Fail(Lang.T("The update list is empty.")); return; }
-        System.Collections.IEnumerable items = (System.Collections.IEnumerable)filesObj;
-        foreach (object item in items)
+        foreach (object item in (System.Collections.IEnumerable)filesObj)
         {
             Dictionary<string, object> f = item as Dictionary<string, object>;
             if (f == null) continue;
